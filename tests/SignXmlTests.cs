@@ -1,7 +1,6 @@
 // Drives ServidorMMSignXML as a calling application does, with the certificate that make-cert.sh
 // puts into the current user's store.
 using System;
-using System.Linq;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -97,19 +96,23 @@ public class SignXmlTests
     Assert.DoesNotContain("DigestAlgorithm", lMessage);
   }
 
-  [Fact]
-  public void SerialNotInStoreIsReportedByEveryJob() {
-    int h = NewSession("00");
-    ServidorMMSignXML.MMSignXMLSetXmlToSign(h, Xml);
-    ServidorMMSignXML.MMSignXMLSetSignDataTo(h, "AAAA");
+  // Runs both signing jobs, which must fail, and gives their messages.
+  static string[] FailedMessages(string aSerial, string aXml, string aData) {
+    int h = NewSession(aSerial);
+    ServidorMMSignXML.MMSignXMLSetXmlToSign(h, aXml);
+    ServidorMMSignXML.MMSignXMLSetSignDataTo(h, aData);
     Assert.False(ServidorMMSignXML.MMSignXMLSignXml(h));
     Assert.False(ServidorMMSignXML.MMSignXMLSignData(h));
     string lXmlMessage, lDataMessage;
     ServidorMMSignXML.MMSignXMLGetSignXmlMessage(h, out lXmlMessage);
     ServidorMMSignXML.MMSignXMLGetSignDataMessage(h, out lDataMessage);
     ServidorMMSignXML.MMSignXMLFree(h);
-    Assert.Equal("Certificado (00) não encontrado.", lXmlMessage);
-    Assert.Equal("Certificado (00) não encontrado.", lDataMessage);
+    return new[] { lXmlMessage, lDataMessage };
+  }
+
+  [Fact]
+  public void SerialNotInStoreIsReportedByEveryJob() {
+    Assert.All(FailedMessages("00", Xml, "AAAA"), m => Assert.Equal("Certificado (00) não encontrado.", m));
 
     int c = ServidorMMHttpClient.MMHttpClientNew();
     ServidorMMHttpClient.MMHttpClientSetCertificateNumber(c, "00");
@@ -124,17 +127,7 @@ public class SignXmlTests
 
   [Fact]
   public void MalformedInputGivesTheUnexpectedErrorPrefix() {
-    int h = NewSession(Serial);
-    ServidorMMSignXML.MMSignXMLSetXmlToSign(h, "<doc>");
-    ServidorMMSignXML.MMSignXMLSetSignDataTo(h, "not base64!");
-    Assert.False(ServidorMMSignXML.MMSignXMLSignXml(h));
-    Assert.False(ServidorMMSignXML.MMSignXMLSignData(h));
-    string lXmlMessage, lDataMessage;
-    ServidorMMSignXML.MMSignXMLGetSignXmlMessage(h, out lXmlMessage);
-    ServidorMMSignXML.MMSignXMLGetSignDataMessage(h, out lDataMessage);
-    ServidorMMSignXML.MMSignXMLFree(h);
-    Assert.StartsWith("Erro não esperado : ", lXmlMessage);
-    Assert.StartsWith("Erro não esperado : ", lDataMessage);
+    Assert.All(FailedMessages(Serial, "<doc>", "not base64!"), m => Assert.StartsWith("Erro não esperado : ", m));
   }
 
   [Fact]

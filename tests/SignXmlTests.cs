@@ -151,4 +151,22 @@ public class SignXmlTests
     Assert.Equal(0, ServidorMMHttpClient.MMHttpClientGetResponseStatusCode(c));
     Assert.Equal(0, ServidorMMHttpClient.MMHttpClientGetPostContentEncodeId(c));
   }
+
+  [Fact]
+  public void HandlesStayDistinctWhileOtherThreadsCreateAndFree() {
+    System.Threading.Tasks.Parallel.For(0, 4, t => {
+      for (int i = 0; i < 20000; i++) {
+        string lValue = t + "/" + i, lXml, lUri;
+        int h = ServidorMMSignXML.MMSignXMLNew();
+        int c = ServidorMMHttpClient.MMHttpClientNew();
+        ServidorMMSignXML.MMSignXMLSetURI(h, lValue);
+        ServidorMMHttpClient.MMHttpClientSetURI(c, lValue);
+        ServidorMMSignXML.MMSignXMLGetURI(h, out lXml);
+        ServidorMMHttpClient.MMHttpClientGetURI(c, out lUri);
+        ServidorMMSignXML.MMSignXMLFree(h);
+        ServidorMMHttpClient.MMHttpClientFree(c);
+        Assert.Equal(lValue + lValue, lXml + lUri);
+      }
+    });
+  }
 }

@@ -21,7 +21,7 @@ public static class ServidorMMHttpClient {
   /// <summary>
   /// Holds the live clients by handle; an entry lasts from MMHttpClientNew until MMHttpClientFree.
   /// </summary>
-  private static Dictionary<int, MMHttpClient> MMHttpClientDic = new Dictionary<int, MMHttpClient>();
+  private static IDictionary<int, MMHttpClient> MMHttpClientDic = new System.Collections.Concurrent.ConcurrentDictionary<int, MMHttpClient>();
   /// <summary>
   /// Holds the last handle handed out. Handles start at 1 and are never reused, so 0 never names a
   /// client.
@@ -34,10 +34,10 @@ public static class ServidorMMHttpClient {
   /// </summary>
   public static int MMHttpClientNew() {
     Monitor.Enter(Sync);
-    handleCounter++;
-    MMHttpClientDic.Add(handleCounter, new MMHttpClient());
+    int lHandle = ++handleCounter;
+    MMHttpClientDic.Add(lHandle, new MMHttpClient());
     Monitor.Exit(Sync);
-    return handleCounter;
+    return lHandle;
   }
   /// <summary>
   /// Removing an unknown handle is ignored. After this call, every function given that handle takes

@@ -28,7 +28,7 @@ namespace MiraRio
         /// MMSignXMLFree, and any function given a handle not in this table does nothing or returns
         /// an empty or false value.
         /// </summary>
-        private static Dictionary<Int32, MMSignXML> MMSignXMLDic = new Dictionary<Int32, MMSignXML>();
+        private static IDictionary<Int32, MMSignXML> MMSignXMLDic = new System.Collections.Concurrent.ConcurrentDictionary<Int32, MMSignXML>();
 
         /// <summary>
         /// Last handle issued. It only grows, so the first handle is 1 and 0 is never a valid
@@ -49,12 +49,12 @@ namespace MiraRio
             // Increment and insert happen together under the lock, so two callers never insert
             // under the same number; a duplicate key would make Dictionary.Add throw.
             System.Threading.Monitor.Enter(Sync);                                   // Exclusão mútua em handleCounter
-            handleCounter++;
-            MMSignXMLDic.Add(handleCounter, new MMSignXML());
+            Int32 lHandle = ++handleCounter;
+            MMSignXMLDic.Add(lHandle, new MMSignXML());
             System.Threading.Monitor.Exit(Sync);
             // The returned number is what the caller passes to every other function; freed numbers
             // are not handed out again because the counter never goes back.
-            return handleCounter;
+            return lHandle;
         }
         /// <summary>
         /// Freeing an unknown or already freed handle is harmless because Dictionary.Remove just

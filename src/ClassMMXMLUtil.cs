@@ -99,8 +99,7 @@ public static class ClassMMXMLUtil
           if (null == lRSA)
             return false;
 
-          var lPassPhrase = aPwd;
-          foreach (char c in lPassPhrase)
+          foreach (char c in aPwd)
             lSecure.AppendChar( c);
 
           // Reuses the key container name of the certificate's key, so the new provider instance

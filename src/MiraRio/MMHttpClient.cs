@@ -75,14 +75,14 @@ public class MMHttpClient {
         // certificate set, the same input matched the empty CertificateNumber above and reported
         // success.
         if (aCertificateNumber.Trim() != "") {
-          X509Certificate2 j = ClassMMXMLUtil.SerialNumberToCertificate(aCertificateNumber);
-          if (j == null) {
+          X509Certificate2 lCert = ClassMMXMLUtil.SerialNumberToCertificate(aCertificateNumber);
+          if (lCert == null) {
             ResponseStatusString = "Certificado (" + aCertificateNumber + ") não encontrado.";
           }
           else {
-            fHttpClientHandler.ClientCertificates.Add(j);
+            fHttpClientHandler.ClientCertificates.Add(lCert);
             ResponseSuccess = true;
-            ResponseStatusString = j.SerialNumber;
+            ResponseStatusString = lCert.SerialNumber;
           }
         }
       }
